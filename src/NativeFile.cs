@@ -45,7 +45,7 @@ public static class NativeFile
         if (!OperatingSystem.IsWindows()) throw new IOException("Windows file identity is required.");
         // Opens existing only, with no reparse traversal, so a link is described rather than its
         // target.
-        using var f = CreateFileW(path, 0x80, 7, 0, 3, 0x200000, 0);
+        using var f = CreateFileW(path, 0x80, 7, 0, 3, 0x2200000, 0);
         if (f.IsInvalid || !GetFileInformationByHandle(f, out var p)) throw new Win32Exception(Marshal.GetLastWin32Error());
         return (((ulong)p.IndexHigh << 32) | p.IndexLow, p.Volume, p.Links);
     }
