@@ -45,9 +45,9 @@ public static class NativeFile
         if (!OperatingSystem.IsWindows()) throw new IOException("Windows file identity is required.");
         // Opens existing only, with no reparse traversal, so a link is described rather than its
         // target.
-        using var f = CreateFileW(path, 0x80, 7, 0, 3, 0x2200000, 0);
-        if (f.IsInvalid || !GetFileInformationByHandle(f, out var p)) throw new Win32Exception(Marshal.GetLastWin32Error());
-        return (((ulong)p.IndexHigh << 32) | p.IndexLow, p.Volume, p.Links);
+        using var handle = CreateFileW(path, 0x80, 7, 0, 3, 0x2200000, 0);
+        if (handle.IsInvalid || !GetFileInformationByHandle(handle, out var info)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        return (((ulong)info.IndexHigh << 32) | info.IndexLow, info.Volume, info.Links);
     }
     /// <summary>
     /// Deletes only when the file still matches its analysed identity, size and time, and resolves
@@ -58,22 +58,22 @@ public static class NativeFile
         if (!OperatingSystem.IsWindows()) throw new IOException("Deletion is available only on Windows.");
         // Share mode 1 allows only readers, so no writer or deleter can slip in between the checks
         // and the delete.
-        using var f = CreateFileW(file.Path, 0x80 | 0x10000, 1, 0, 3, 0x200000, 0);
-        if (f.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
-        if (!GetFileInformationByHandle(f, out var p)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        using var handle = CreateFileW(file.Path, 0x80 | 0x10000, 1, 0, 3, 0x200000, 0);
+        if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (!GetFileInformationByHandle(handle, out var info)) throw new Win32Exception(Marshal.GetLastWin32Error());
         // Rejects hard links and excludes directory, system and reparse-point attributes, since
         // deleting those would reach data outside the plan.
-        if (p.Links != 1 || (p.Attributes & 0x1414) != 0) throw new IOException("Hard link, system file, directory or reparse point excluded.");
-        if (file.FileId != (((ulong)p.IndexHigh << 32) | p.IndexLow) || file.VolumeId != p.Volume)
+        if (info.Links != 1 || (info.Attributes & 0x1414) != 0) throw new IOException("Hard link, system file, directory or reparse point excluded.");
+        if (file.FileId != (((ulong)info.IndexHigh << 32) | info.IndexLow) || file.VolumeId != info.Volume)
             throw new IOException("File identity changed since analysis.");
         // FILETIME halves combine into 100-ns ticks; the low half is cast to uint so it is not
         // sign-extended.
-        var modified = ((long)p.Modified.dwHighDateTime << 32) | (uint)p.Modified.dwLowDateTime;
-        long size = ((long)p.SizeHigh << 32) | p.SizeLow;
+        var modified = ((long)info.Modified.dwHighDateTime << 32) | (uint)info.Modified.dwLowDateTime;
+        long size = ((long)info.SizeHigh << 32) | info.SizeLow;
         if (DateTime.FromFileTimeUtc(modified) != file.ModifiedUtc || size != file.Bytes)
             throw new IOException("File changed while opening.");
         var built = new StringBuilder(32768);
-        if (GetFinalPathNameByHandleW(f, built, (uint)built.Capacity, 0) == 0)
+        if (GetFinalPathNameByHandleW(handle, built, (uint)built.Capacity, 0) == 0)
             throw new Win32Exception(Marshal.GetLastWin32Error());
         var final = built.ToString();
         // The final path comes back in \\?\ form; stripping it lets it be compared with the
@@ -89,7 +89,7 @@ public static class NativeFile
         // Disposition is set on the already verified handle, so the file deleted is the one that
         // was checked.
         int request = 1; // FILE_DISPOSITION_DELETE without POSIX semantics.
-        if (!SetFileInformationByHandle(f, 4, ref request, 4)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (!SetFileInformationByHandle(handle, 4, ref request, 4)) throw new Win32Exception(Marshal.GetLastWin32Error());
     }
     /// <summary>
     /// Removes the Zone.Identifier stream only if its bytes equal the saved rollback copy and the
@@ -103,21 +103,21 @@ public static class NativeFile
         PathGuard.Child(file.Root, file.Path);
         // Opening the stream reports the base file's index and volume, which is why identity is
         // compared with the planned file.
-        using var f = CreateFileW(file.Path + ":Zone.Identifier", unchecked((uint)0x80000000) | 0x10000 | 0x80, 1,
+        using var handle = CreateFileW(file.Path + ":Zone.Identifier", unchecked((uint)0x80000000) | 0x10000 | 0x80, 1,
             0, 3, 0x200000, 0);
-        if (f.IsInvalid || !GetFileInformationByHandle(f, out var p))
+        if (handle.IsInvalid || !GetFileInformationByHandle(handle, out var info))
             throw new Win32Exception(Marshal.GetLastWin32Error());
-        if (p.Links != 1 || (p.Attributes & 0x1414) != 0
-            || file.FileId != (((ulong)p.IndexHigh << 32) | p.IndexLow)
-            || file.VolumeId != p.Volume) throw new IOException("File identity changed before unblocking.");
-        var modified = ((long)p.Modified.dwHighDateTime << 32) | (uint)p.Modified.dwLowDateTime;
-        long size = ((long)p.SizeHigh << 32) | p.SizeLow;
+        if (info.Links != 1 || (info.Attributes & 0x1414) != 0
+            || file.FileId != (((ulong)info.IndexHigh << 32) | info.IndexLow)
+            || file.VolumeId != info.Volume) throw new IOException("File identity changed before unblocking.");
+        var modified = ((long)info.Modified.dwHighDateTime << 32) | (uint)info.Modified.dwLowDateTime;
+        long size = ((long)info.SizeHigh << 32) | info.SizeLow;
         // Here the size is the stream's, so it is compared with the expected mark length rather
         // than the file size.
         if (DateTime.FromFileTimeUtc(modified) != file.ModifiedUtc || size != expectedZone.Length)
             throw new IOException("File or security mark changed before unblocking.");
         var built = new StringBuilder(32768);
-        if (GetFinalPathNameByHandleW(f, built, (uint)built.Capacity, 0) == 0)
+        if (GetFinalPathNameByHandleW(handle, built, (uint)built.Capacity, 0) == 0)
             throw new Win32Exception(Marshal.GetLastWin32Error());
         var final = built.ToString();
         if (final.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) final = @"\\" + final[8..];
@@ -133,7 +133,7 @@ public static class NativeFile
         // Reads until the buffer is full; a zero read means the stream got shorter than expected.
         for (var read = 0; read < actual.Length;)
         {
-            var n = RandomAccess.Read(f, actual.AsSpan(read), read);
+            var n = RandomAccess.Read(handle, actual.AsSpan(read), read);
             if (n == 0) throw new IOException("Security mark changed while opening.");
             read += n;
         }
@@ -145,6 +145,6 @@ public static class NativeFile
         if (baseFile.Length != file.Bytes || baseFile.LastWriteTimeUtc != file.ModifiedUtc)
             throw new IOException("Base file changed before unblocking.");
         int request = 1;
-        if (!SetFileInformationByHandle(f, 4, ref request, 4)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (!SetFileInformationByHandle(handle, 4, ref request, 4)) throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 }
