@@ -103,7 +103,7 @@ public static class NativeFile
         PathGuard.Child(file.Root, file.Path);
         // Opening the stream reports the base file's index and volume, which is why identity is
         // compared with the planned file.
-        using var handle = CreateFileW(file.Path + ":Zone.Identifier", unchecked((uint)0x80000000) | 0x10000 | 0x80, 1,
+        using var handle = CreateFileW(file.Path + ":Zone.Identifier", 0x80000000 | 0x10000 | 0x80, 1,
             0, 3, 0x200000, 0);
         if (handle.IsInvalid || !GetFileInformationByHandle(handle, out var info))
             throw new Win32Exception(Marshal.GetLastWin32Error());
